@@ -1,0 +1,6 @@
+namespace Fiddler.Scripting.Contracts;
+
+public enum ScriptHookFailureKind
+{
+	None
+}

@@ -1,0 +1,12 @@
+namespace Fiddler.Scripting.Contracts;
+
+public enum ScriptSessionOperationKind
+{
+    Refresh,
+    AbortSession,
+    CreateResponse,
+    IgnoreSession,
+    AssignResponse,
+    SaveMetadata,
+    LoadResponseFromFile
+}
