@@ -133,6 +133,18 @@ public class CliTests
     }
 
     [Fact]
+    public async Task DelayLetsTheWholeFractionalDelayPass()
+    {
+        var environment = new CliEnvironment();
+        for (var milliseconds = 1.7; milliseconds < 20; milliseconds++)
+        {
+            var start = environment.TimeProvider.GetTimestamp();
+            await environment.DelayAsync(TimeSpan.FromMilliseconds(milliseconds), CancellationToken.None);
+            Assert.True(environment.TimeProvider.GetElapsedTime(start) >= TimeSpan.FromMilliseconds(milliseconds));
+        }
+    }
+
+    [Fact]
     public void FormatEscapesAndPrefersRawOutput()
     {
         var escaped = TerminalOutput.Format(new CommandResult { Success = true, Message = "a\u001b[2Jb\u202Ec", Data = new() { ["path"] = "x\ny" } });

@@ -72,8 +72,14 @@ public sealed class CliEnvironment : ICliEnvironment
             throw new InvalidOperationException("Could not launch Fiddler Everywhere.");
     }
 
-    public Task DelayAsync(TimeSpan delay, CancellationToken cancellationToken) =>
-        Task.Delay(delay, cancellationToken);
+    public async Task DelayAsync(TimeSpan delay, CancellationToken cancellationToken)
+    {
+        // Task.Delay counts whole milliseconds and can wake a fraction early; the client's startup
+        // window would then stay open by a sliver and get a request with no time left to answer.
+        var start = TimeProvider.GetTimestamp();
+        for (var left = delay; left > TimeSpan.Zero; left = delay - TimeProvider.GetElapsedTime(start))
+            await Task.Delay(TimeSpan.FromMilliseconds(Math.Ceiling(left.TotalMilliseconds)), cancellationToken);
+    }
 
     public static string ResolveExecutablePath(string executable, Func<string, string?> resolveLink) =>
         Path.GetFullPath(resolveLink(executable) ?? executable);
