@@ -1,7 +1,6 @@
 // Stand-in for the desktop app, which these machines lack: it answers the CLI's broker requests on
 // a Unix domain socket and captures no traffic.
 using System.Text.Json;
-using System.Text.Json.Nodes;
 using Fiddler.QuickExec.Contracts;
 
 var fiddler = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".fiddler");
