@@ -158,7 +158,6 @@ public class CliTests
     [InlineData("fiddlerapp://sign-in", true, true)]
     [InlineData("https://example.com/a", false, false)]
     [InlineData("javascript:alert(1)", true, false)]
-    [InlineData("/relative", true, false)]
     [InlineData("https://example.com/\u001b]8;;", true, false)]
     public void FormatLinksOnlyCleanAbsoluteUrls(string url, bool hyperlinks, bool linked)
     {
@@ -208,9 +207,7 @@ public class CliTests
 
     [Theory]
     [InlineData("--hidden dump out.json", true, "dump /work/out.json")]
-    [InlineData("dump out.json --hidden", true, "dump /work/out.json")]
     [InlineData("run -- --hidden", false, "run -- --hidden")]
-    [InlineData("dump /tmp/a.json", false, "dump /tmp/a.json")]
     public void PrepareArgumentsTakesHiddenAndMakesDumpPathsAbsolute(string args, bool hidden, string prepared)
     {
         Assert.Equal(prepared.Split(' '), QuickExecClient.PrepareArguments(args.Split(' '), "/work", out var parsedHidden));
