@@ -24,10 +24,11 @@ public class ScriptingContractsTests
     {
         var source = new string('x', 200_000);
         using var stream = new MemoryStream();
-        await ScriptWorkerProtocol.WriteAsync(stream, new ScriptWorkerInboundMessage { Request = new() { Source = source } }, CancellationToken.None);
+        await ScriptWorkerProtocol.WriteAsync(stream, new ScriptWorkerInboundMessage { Request = new() { Source = source, Session = new() { Flags = { ["UI-Color"] = "red" } } } }, CancellationToken.None);
         stream.Position = 0;
         var read = await ScriptWorkerProtocol.ReadAsync<ScriptWorkerInboundMessage>(stream, CancellationToken.None);
         Assert.Equal(source, read.Request!.Source);
+        Assert.Equal("red", read.Request.Session!.Flags["ui-color"]);
         Assert.Equal(stream.Length, stream.Position);
 
         var json = JsonSerializer.SerializeToUtf8Bytes(new ScriptWorkerRequest { Operation = "legacy" });

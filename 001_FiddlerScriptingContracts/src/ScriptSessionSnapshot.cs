@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Text.Json.Serialization;
 
 namespace Fiddler.Scripting.Contracts
 {
@@ -104,8 +105,10 @@ namespace Fiddler.Scripting.Contracts
 
         /// <summary>
         /// Keys are compared case-insensitively, so "X" and "x" name the same flag; replacing the
-        /// dictionary drops that comparer unless the new one sets it.
+        /// dictionary drops that comparer unless the new one sets it. A message read back fills this
+        /// dictionary rather than replacing it, so the comparer survives the trip.
         /// </summary>
+        [JsonObjectCreationHandling(JsonObjectCreationHandling.Populate)]
         public Dictionary<string, string> Flags { get; set; } = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
         public ScriptHeader[] RequestHeaders { get; set; } = Array.Empty<ScriptHeader>();
