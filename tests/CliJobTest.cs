@@ -14,7 +14,7 @@ public class CliJobTest
 
     private static async Task<(int ExitCode, string Stdout, string Stderr)> CliAsync(string home, string directory, params string[] args)
     {
-        var start = new ProcessStartInfo(Built("002_Cli", "fiddler-cli")) { WorkingDirectory = directory, RedirectStandardOutput = true, RedirectStandardError = true };
+        var start = new ProcessStartInfo(Built("FiddlerCli", "fiddler-cli")) { WorkingDirectory = directory, RedirectStandardOutput = true, RedirectStandardError = true };
         foreach (var arg in args) start.ArgumentList.Add(arg);
         start.Environment["HOME"] = home;
         using var process = Process.Start(start)!;
