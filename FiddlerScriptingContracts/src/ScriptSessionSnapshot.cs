@@ -42,33 +42,33 @@ namespace Fiddler.Scripting.Contracts
         /// <summary>
         /// Null means the state was not captured, not that it was zero.
         /// </summary>
-        public System.Nullable<int> CapturedState { get; set; }
+        public int? CapturedState { get; set; }
 
-        public System.Nullable<bool> CapturedBypassGateway { get; set; }
+        public bool? CapturedBypassGateway { get; set; }
 
-        public System.Nullable<bool> CapturedIsTunnel { get; set; }
+        public bool? CapturedIsTunnel { get; set; }
 
-        public System.Nullable<bool> CapturedHasWebSocketMessages { get; set; }
+        public bool? CapturedHasWebSocketMessages { get; set; }
 
-        public System.Nullable<bool> CapturedHasGrpcMessages { get; set; }
+        public bool? CapturedHasGrpcMessages { get; set; }
 
-        public System.Nullable<bool> CapturedTunnelIsOpen { get; set; }
+        public bool? CapturedTunnelIsOpen { get; set; }
 
-        public System.Nullable<long> CapturedTunnelIngressByteCount { get; set; }
+        public long? CapturedTunnelIngressByteCount { get; set; }
 
-        public System.Nullable<long> CapturedTunnelEgressByteCount { get; set; }
+        public long? CapturedTunnelEgressByteCount { get; set; }
 
-        public System.Nullable<uint> CapturedBitFlags { get; set; }
+        public uint? CapturedBitFlags { get; set; }
 
         public string CapturedClientIp { get; set; }
 
-        public System.Nullable<int> CapturedClientPort { get; set; }
+        public int? CapturedClientPort { get; set; }
 
-        public System.Nullable<int> CapturedLocalProcessId { get; set; }
+        public int? CapturedLocalProcessId { get; set; }
 
-        public System.Nullable<int> CapturedUiSharedId { get; set; }
+        public int? CapturedUiSharedId { get; set; }
 
-        public System.Nullable<int> CapturedServerCertificatePolicyErrors { get; set; }
+        public int? CapturedServerCertificatePolicyErrors { get; set; }
 
         public ScriptSessionTimings CapturedTimings { get; set; }
 
@@ -76,13 +76,13 @@ namespace Fiddler.Scripting.Contracts
 
         public ScriptReadTimings CapturedReadTimings { get; set; }
 
-        public System.Nullable<long> CapturedRequestBodySize { get; set; }
+        public long? CapturedRequestBodySize { get; set; }
 
-        public System.Nullable<int> CapturedRequestHeadersSize { get; set; }
+        public int? CapturedRequestHeadersSize { get; set; }
 
-        public System.Nullable<long> CapturedResponseBodySize { get; set; }
+        public long? CapturedResponseBodySize { get; set; }
 
-        public System.Nullable<int> CapturedResponseHeadersSize { get; set; }
+        public int? CapturedResponseHeadersSize { get; set; }
 
         /// <summary>
         /// Records that the request body was null, since RequestBody itself defaults to an empty
