@@ -1,8 +1,7 @@
 using System.Threading;
 using FiddlerEverywhere.Cli;
 
-var exitCode = await RunAsync(args);
-return exitCode;
+return await RunAsync(args);
 
 static async Task<int> RunAsync(string[] args)
 {

@@ -42,10 +42,10 @@ namespace Fiddler.Scripting.Contracts
                 return false;
             }
 
-            return first.Client.All((ScriptReadTiming item) => item != null) &&
-                first.Server.All((ScriptReadTiming item) => item != null) &&
-                second.Client.All((ScriptReadTiming item) => item != null) &&
-                second.Server.All((ScriptReadTiming item) => item != null) &&
+            return first.Client.All(item => item != null) &&
+                first.Server.All(item => item != null) &&
+                second.Client.All(item => item != null) &&
+                second.Server.All(item => item != null) &&
                 first.Client.SequenceEqual(second.Client) &&
                 first.Server.SequenceEqual(second.Server);
         }

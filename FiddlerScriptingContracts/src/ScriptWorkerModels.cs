@@ -262,7 +262,7 @@ public sealed class ScriptTagValue
 		// type is only non-null for graphs or after a successful table lookup, so the type! below
 		// is reached only with a known type.
 		var graph = Type == ScriptTagGraph.WireType;
-		var type = graph ? typeof(ScriptTagGraph) : null as Type;
+		Type? type = graph ? typeof(ScriptTagGraph) : null;
 		// A JSON null is rejected for every type except "null", and arrays longer than MaxElements
 		// are rejected before deserializing.
 		if (Type is null || (!graph && !Types.TryGetValue(Type, out type)) || Value.ValueKind == JsonValueKind.Null || Value.ValueKind == JsonValueKind.Array && Value.GetArrayLength() > MaxElements)

@@ -169,7 +169,7 @@ public sealed class QuickExecClient
                     // Once the startup window has passed, one last request is sent. It carries the
                     // flag and a full RequestTimeout, and its result is returned whatever it is.
                     var expired = Remaining(start) <= TimeSpan.Zero;
-                    var request = new CommandRequest(tokens, expired ? true : default(bool?));
+                    var request = new CommandRequest(tokens, expired ? true : null);
                     // Before expiry a request may not outlive the startup window. With 5 s left,
                     // the timeout is 5 s instead of 30 s.
                     var timeout = expired ? RequestTimeout : Min(RequestTimeout, Remaining(start));
