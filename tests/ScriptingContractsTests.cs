@@ -118,7 +118,7 @@ public class ScriptingContractsTests
         Assert.True(ScriptMessageTransferData.ValuesEqual(new() { Outbound = [first, second] }, new() { Outbound = [first, second] }));
         var many = new ScriptMessageTransferData { Outbound = Enumerable.Repeat(first, ScriptMessageTransferData.MaxMessages + 1).ToArray() };
         Assert.False(ScriptMessageTransferData.ValuesEqual(many, many));
-        Assert.True(ScriptMessageTransferData.ValuesEqual(many, many, enforcePrototypeLimit: false));
+        Assert.True(ScriptMessageTransferData.ValuesEqual(many, many, enforceLimit: false));
     }
 
     [Fact]
@@ -131,6 +131,6 @@ public class ScriptingContractsTests
         Assert.True(ScriptReadTimings.ValuesEqual(new() { Client = [first, second] }, new() { Client = [first, second] }));
         var many = new ScriptReadTimings { Client = Enumerable.Repeat(first, 600).ToArray(), Server = Enumerable.Repeat(first, 500).ToArray() };
         Assert.False(ScriptReadTimings.ValuesEqual(many, many));
-        Assert.True(ScriptReadTimings.ValuesEqual(many, many, enforcePrototypeLimit: false));
+        Assert.True(ScriptReadTimings.ValuesEqual(many, many, enforceLimit: false));
     }
 }

@@ -26,11 +26,11 @@ public sealed class ScriptMessageTransferData
 	/// Two nulls are equal, one null is not. With the limit on, any side holding more than
 	/// MaxMessages messages in total compares unequal, so oversized data never matches.
 	/// </summary>
-	public static bool ValuesEqual(ScriptMessageTransferData? first, ScriptMessageTransferData? second, bool enforcePrototypeLimit = true)
+	public static bool ValuesEqual(ScriptMessageTransferData? first, ScriptMessageTransferData? second, bool enforceLimit = true)
 	{
 		if (first is null || second is null)
 			return first is null && second is null;
-		if (enforcePrototypeLimit)
+		if (enforceLimit)
 		{
 			// Summed as long so two large array lengths cannot overflow int before the comparison.
 			var firstCount = (long)(first.Outbound?.Length ?? 0) + (first.Inbound?.Length ?? 0);

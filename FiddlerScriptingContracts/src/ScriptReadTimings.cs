@@ -24,7 +24,7 @@ namespace Fiddler.Scripting.Contracts
         public static bool ValuesEqual(
             ScriptReadTimings first,
             ScriptReadTimings second,
-            bool enforcePrototypeLimit = true)
+            bool enforceLimit = true)
         {
             if (first == null || second == null)
             {
@@ -35,7 +35,7 @@ namespace Fiddler.Scripting.Contracts
                 first.Server == null ||
                 second.Client == null ||
                 second.Server == null ||
-                (enforcePrototypeLimit &&
+                (enforceLimit &&
                     ((long) first.Client.Length + first.Server.Length > MaxReads ||
                      (long) second.Client.Length + second.Server.Length > MaxReads)))
             {
